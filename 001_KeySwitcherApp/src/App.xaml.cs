@@ -70,6 +70,14 @@ namespace KeySwitcher.App
                 return;
             }
 
+            // Subscribed once here, not in ShowMainWindow, which runs again after every profile switch.
+            _services.SettingsChanged += OnSettingsChanged;
+            _services.ReloginRequested += () => Dispatcher.Invoke(SwitchProfile);
+            // BeginInvoke rather than Invoke: these events can fire from engine or sync threads,
+            // and the caller need not wait for the tray to redraw.
+            _services.Engine.PausedChanged += _ => Dispatcher.BeginInvoke(new System.Action(() => _tray?.RefreshState()));
+            _services.SyncStatusChanged += _ => Dispatcher.BeginInvoke(new System.Action(() => _tray?.RefreshState()));
+
             ShowMainWindow(startHidden);
 
             if (System.Linq.Enumerable.Contains(e.Args, "--settings", StringComparer.OrdinalIgnoreCase))
@@ -124,12 +132,15 @@ namespace KeySwitcher.App
         }
 
         /// <summary>
-        /// Also called again from SwitchProfile after re-login. Each call creates a new tray, new
-        /// hotkeys and new event subscriptions without removing the previous ones.
+        /// Also called again from SwitchProfile after re-login; each call replaces the tray and the
+        /// hotkeys of the previous one.
         /// </summary>
         private void ShowMainWindow(bool startHidden)
         {
             if (_services == null) return;
+            _tray?.Dispose();
+            _hotkey?.Dispose();
+            _layoutHotkey?.Dispose();
 
             _mainWindow = new MainWindow(_services);
             // Tray callbacks may arrive off the UI thread, so each is marshalled with
@@ -147,13 +158,6 @@ namespace KeySwitcher.App
             _layoutHotkey = GlobalHotkey.Create();
             _layoutHotkey.Pressed += OnLayoutHotkeyPressed;
             RegisterHotkey();
-
-            _services.SettingsChanged += OnSettingsChanged;
-            _services.ReloginRequested += () => Dispatcher.Invoke(SwitchProfile);
-            // BeginInvoke rather than Invoke: these events can fire from engine or sync threads,
-            // and the caller need not wait for the tray to redraw.
-            _services.Engine.PausedChanged += _ => Dispatcher.BeginInvoke(new System.Action(() => _tray?.RefreshState()));
-            _services.SyncStatusChanged += _ => Dispatcher.BeginInvoke(new System.Action(() => _tray?.RefreshState()));
 
             if (startHidden)
             {
@@ -320,6 +324,7 @@ namespace KeySwitcher.App
         {
             if (_services == null) return;
             _services.SignOut();
+            _mainWindow?.AllowClose();
             _mainWindow?.Close();
             _mainWindow = null;
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows.Automation;
 using KeySwitcher.Core.Logging;
 

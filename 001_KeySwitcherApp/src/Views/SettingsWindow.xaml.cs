@@ -370,7 +370,7 @@ public partial class SettingsWindow : Window
         try
         {
             if (Application.Current is App app)
-                await app.CheckForUpdatesInteractiveAsync(manual: true);
+                await app.CheckForUpdatesInteractiveAsync(force: true);
             else
                 UpdateStatusText.Text = "Не удалось запустить проверку.";
         }
