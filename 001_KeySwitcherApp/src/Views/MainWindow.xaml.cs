@@ -62,9 +62,9 @@ public partial class MainWindow : Window
     {
         var settings = new SettingsWindow(_services);
         if (IsVisible) settings.Owner = this;
+        // Edits made there (Punto import) reach the list through SyncStatusChanged, the pause
+        // state through PausedChanged.
         settings.ShowDialog();
-        RefreshPauseState();
-        ShowRules(_services.Sync.Current);
     }
 
     public void SetStatusMessage(string message) => StatusMessageText.Text = message;
