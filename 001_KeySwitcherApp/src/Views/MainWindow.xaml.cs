@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         // The dialog edits a copy, so a cancelled edit leaves the list untouched.
         var edited = selected.Clone();
         if (new ReplacementDialog(edited, isNew: false) { Owner = this }.ShowDialog() == true)
-            SaveRules(_rules.Select(r => ReferenceEquals(r, selected) ? edited : r), "правка правила");
+            SaveRules(_rules.Select(r => r.Id == selected.Id ? edited : r), "правка правила");
     }
 
     private void RulesGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e) => Edit_Click(sender, e);
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         var selected = RulesGrid.SelectedItems.Cast<Replacement>().ToList();
         if (selected.Count == 0) return;
         if (Dialogs.Confirm($"Удалить выбранные правила ({selected.Count})?", "KeySwitcher"))
-            SaveRules(_rules.Except(selected), "удаление правил");
+            SaveRules(_rules.Where(r => !selected.Any(s => s.Id == r.Id)), "удаление правил");
     }
 
     private void SaveRules(IEnumerable<Replacement> rules, string reason)
