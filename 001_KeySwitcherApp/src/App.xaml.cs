@@ -92,7 +92,8 @@ namespace KeySwitcher.App
                 Dispatcher.BeginInvoke(new System.Action(() =>
                 {
                     if (_mainWindow == null || _services == null) return;
-                    var win = new PuntoImportWindow(_services) { Owner = _mainWindow };
+                    var win = new PuntoImportWindow(_services);
+                    if (_mainWindow.IsVisible) win.Owner = _mainWindow;
                     win.ShowDialog();
                 }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             }
