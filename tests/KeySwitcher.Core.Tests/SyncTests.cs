@@ -92,6 +92,7 @@ public sealed class SyncTests(S3StandIn cloud)
         sync.AttachLocalOnly("guest");
 
         Add(sync, "addr");
+        Assert.Equal(SyncState.Guest, sync.Status.State);
         var outcome = await sync.SyncNowAsync();
         Assert.Equal(SyncState.Guest, outcome.State);
         Assert.Null(await s3.GetReplacementsAsync("guest"));

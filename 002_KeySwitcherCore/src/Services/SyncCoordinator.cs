@@ -85,7 +85,7 @@ public sealed class SyncCoordinator : IDisposable
         }
     }
 
-    /// <summary>Локальная правка: кэш, отметка «есть изменения» и фоновая отправка в облако.</summary>
+    /// <summary>Локальная правка: кэш, отметка «есть изменения» и фоновая отправка в облако (гостю — только кэш).</summary>
     public void ApplyLocalEdit(ReplacementsFile file, string reason)
     {
         try
@@ -104,8 +104,9 @@ public sealed class SyncCoordinator : IDisposable
             state.Dirty = true;
             _store.SaveSyncState(login, state);
             Log.Info($"Список правил изменён ({reason}): {file.Replacements.Count} правил");
+            if (localOnly) return;
             SetStatus(SyncState.PendingChanges, "Есть изменения, не отправленные в облако.");
-            if (!localOnly && _s3.IsConfigured)
+            if (_s3.IsConfigured)
                 _ = Task.Run(SyncNowAsync);
         }
         catch (Exception ex)
