@@ -118,6 +118,8 @@ public sealed class EngineHost : IDisposable
             return false;
         }
         if (!TryGetChar(vk, data.scanCode, foreground, out var ch)) return false;
+        // New typing: the next conversion starts from the window's current layout.
+        _layoutSwitcher.ResetCycle();
 
         var terminator = Terminators.NameOf(ch);
         if (terminator != null && settings.Terminators.Contains(terminator, StringComparer.OrdinalIgnoreCase)
