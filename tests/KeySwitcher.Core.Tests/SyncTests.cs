@@ -85,13 +85,16 @@ public sealed class SyncTests(S3StandIn cloud)
     [Fact]
     public async Task GuestNeverWritesToTheCloudAndSignOutEmptiesTheList()
     {
-        var prefix = "t-" + Guid.NewGuid().ToString("N");
         using var dir = new TempDir();
-        using var s3 = new S3SyncService(cloud.Options(prefix));
+        using var s3 = new S3SyncService(cloud.Options());
         using var sync = new SyncCoordinator(new LocalStore(dir.Path), s3);
         sync.AttachLocalOnly("guest");
 
+        // The status event is how open windows learn of an edit made in another window.
+        SyncStatusInfo? raised = null;
+        sync.StatusChanged += status => raised = status;
         Add(sync, "addr");
+        Assert.Equal(SyncState.Guest, raised?.State);
         Assert.Equal(SyncState.Guest, sync.Status.State);
         var outcome = await sync.SyncNowAsync();
         Assert.Equal(SyncState.Guest, outcome.State);

@@ -15,6 +15,7 @@ public sealed class SyncCoordinator : IDisposable
     private readonly S3SyncService _s3;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly object _sync = new();
+    private const string GuestMessage = "Гостевой режим: правила хранятся только на этом компьютере.";
 
     private string? _login;
     private bool _localOnly;
@@ -56,7 +57,7 @@ public sealed class SyncCoordinator : IDisposable
     public void AttachLocalOnly(string login)
     {
         Attach(login, localOnly: true);
-        SetStatus(SyncState.Guest, "Гостевой режим: правила хранятся только на этом компьютере.");
+        SetStatus(SyncState.Guest, GuestMessage);
     }
 
     public void DetachLogin()
@@ -104,7 +105,12 @@ public sealed class SyncCoordinator : IDisposable
             state.Dirty = true;
             _store.SaveSyncState(login, state);
             Log.Info($"Список правил изменён ({reason}): {file.Replacements.Count} правил");
-            if (localOnly) return;
+            if (localOnly)
+            {
+                // The status stays Guest; raising it again lets open windows show the edited list.
+                SetStatus(SyncState.Guest, GuestMessage);
+                return;
+            }
             SetStatus(SyncState.PendingChanges, "Есть изменения, не отправленные в облако.");
             if (_s3.IsConfigured)
                 _ = Task.Run(SyncNowAsync);
