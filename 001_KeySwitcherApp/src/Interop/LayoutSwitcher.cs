@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace KeySwitcher.App.Interop;
@@ -13,6 +14,10 @@ internal sealed class LayoutSwitcher
     /// <summary>Window and layout of an in-progress conversion, so repeats cycle instead of drifting.</summary>
     private nint _cycleWindow;
     private int _cycleIndex = -1;
+
+    /// <summary>Clipboard text that the last conversion will put back once its paste is read; null when none waits.</summary>
+    private StrongBox<string>? _pendingRestore;
+    private readonly object _restoreLock = new();
 
     public LayoutSwitcher(InputSender sender) => _sender = sender;
 
@@ -42,7 +47,14 @@ internal sealed class LayoutSwitcher
             _cycleIndex = Math.Max(0, IndexOf(layouts, foregroundLayout));
         }
 
-        var previousText = Clipboard32.TryGetText();
+        string? previousText;
+        lock (_restoreLock)
+        {
+            // A press within the restore delay of the last one calls that restore off and keeps
+            // its saved text; restored later, it would overwrite this press's probe.
+            previousText = _pendingRestore?.Value ?? Clipboard32.TryGetText();
+            _pendingRestore = null;
+        }
 
         // Prime the clipboard with a unique probe value rather than emptying it — some
         // applications copy nothing when the selection is empty, leaving stale content behind.
@@ -119,12 +131,19 @@ internal sealed class LayoutSwitcher
 
         if (previousText is not null)
         {
+            var restore = new StrongBox<string>(previousText);
+            lock (_restoreLock) _pendingRestore = restore;
             _ = Task.Run(async () =>
             {
                 // The wait here is longer than PasteText's 250 ms, because a multi-line paste can
                 // take longer to read.
                 await Task.Delay(500).ConfigureAwait(false);
-                Clipboard32.SetText(previousText);
+                lock (_restoreLock)
+                {
+                    if (_pendingRestore != restore) return;
+                    _pendingRestore = null;
+                    Clipboard32.SetText(previousText);
+                }
             });
         }
 
