@@ -347,7 +347,9 @@ public sealed class AppServices : IDisposable
         }
 
         var service = new UpdateService(S3);
-        var result = await service.CheckAsync(CurrentVersion, ct).ConfigureAwait(false);
+        // ConfigureAwait(true) keeps the settings write below on the caller's (UI) thread, where
+        // every other settings change and save happens.
+        var result = await service.CheckAsync(CurrentVersion, ct).ConfigureAwait(true);
         // The time is saved only when CheckAsync returns; if it throws, the next start will try
         // again.
         Settings.LastUpdateCheck = DateTimeOffset.Now;
