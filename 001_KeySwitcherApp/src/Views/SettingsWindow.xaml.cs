@@ -46,6 +46,9 @@ public partial class SettingsWindow : Window
         _typedTimer.Tick += (_, _) => UpdateRecentTyped();
         Loaded += (_, _) => _typedTimer.Start();
         Closed += (_, _) => _typedTimer.Stop();
+        // A previewed theme is taken back however the window closes without Save (title-bar close,
+        // change profile).
+        Closed += (_, _) => { if (DialogResult != true) ThemeManager.Apply(_services.Settings.Theme); };
     }
 
     private void UpdateRecentTyped()
@@ -110,7 +113,7 @@ public partial class SettingsWindow : Window
             "Dark" => 2,
             _ => 0
         };
-        // Picking a theme previews it at once. Cancel puts the saved theme back.
+        // Picking a theme previews it at once. Closing without Save puts the saved theme back.
         ThemeCombo.SelectionChanged += (_, _) => ThemeManager.Apply(SelectedTheme());
 
         foreach (var rule in _draft.AppExceptions)
