@@ -65,6 +65,7 @@ public partial class ProcessPickerWindow : Window
                 });
             }
             catch { /* процесс мог завершиться во время перечисления */ }
+            finally { p.Dispose(); }
         }
         // Reapplies the search filter to the freshly loaded items so the current query stays in
         // effect.
