@@ -45,6 +45,40 @@ public sealed class UpdateTests(S3StandIn cloud)
     }
 
     [Fact]
+    public async Task ForwardOnlyStreamCutOffOnceFailsInsteadOfStoringItsTail()
+    {
+        using var s3 = new S3SyncService(cloud.Options());
+        var key = s3.Options.KeyForPrefixRelative("releases/forward.txt");
+        var body = new CutOffOnceStream(Encoding.UTF8.GetBytes("установщик " + Guid.NewGuid()));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => s3.PutStreamAsync(key, body, "text/plain"));
+        Assert.Null(await s3.GetTextAsync(key));
+    }
+
+    /// <summary>A stream that cannot seek and fails once after its first bytes, as a dropped connection does.</summary>
+    private sealed class CutOffOnceStream(byte[] data) : Stream
+    {
+        private int _read;
+        private bool _failed;
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => data.Length;
+        public override long Position { get => _read; set => throw new NotSupportedException(); }
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (_read > 0 && !_failed) { _failed = true; throw new IOException("соединение прервано"); }
+            var n = Math.Min(Math.Min(count, 8), data.Length - _read);
+            Array.Copy(data, _read, buffer, offset, n);
+            _read += n;
+            return n;
+        }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+
+    [Fact]
     public async Task ProbeAndHealthCheckReachTheStandIn()
     {
         using var s3 = new S3SyncService(cloud.Options());

@@ -185,7 +185,8 @@ public sealed class S3SyncService : IDisposable
 
     /// <summary>
     /// Выгружает поток целиком, с позиции 0 до конца.
-    /// Поток предпочтительно перематываемый: при повторе он читается с начала.
+    /// Поток предпочтительно перематываемый: при повторе он читается с начала;
+    /// неперематываемый поток не повторяется.
     /// </summary>
     public async Task PutStreamAsync(
         string key,
@@ -200,15 +201,20 @@ public sealed class S3SyncService : IDisposable
             stream.Position = 0;
         }
 
+        var attempts = 0;
         await WithRetryAsync(
             $"PUT {key}",
             async token =>
             {
                 // A failed attempt may have read part of the stream, so each retry rewinds it. A
-                // stream that cannot seek is retried from wherever the failed attempt stopped.
+                // stream that cannot seek is not sent again: a retry would store only its tail.
                 if (stream.CanSeek)
                 {
                     stream.Position = 0;
+                }
+                else if (attempts++ > 0)
+                {
+                    throw new InvalidOperationException($"PUT {key}: поток нельзя перемотать для повтора");
                 }
                 var request = new PutObjectRequest
                 {
