@@ -9,7 +9,7 @@ public static class EnvLoader
 {
     private static readonly object Sync = new();
     private static readonly Dictionary<string, string> Values = new(StringComparer.OrdinalIgnoreCase);
-    private static bool _loaded;
+    private static volatile bool _loaded;
     private static string? _loadedFrom;
 
     /// <summary>Все значения из загруженного .env.</summary>
@@ -44,9 +44,6 @@ public static class EnvLoader
         lock (Sync)
         {
             if (_loaded) return;
-            // Set before searching, so a failed search is not retried and a later .env is never
-            // picked up.
-            _loaded = true;
             foreach (var path in CandidatePaths())
             {
                 if (!File.Exists(path)) continue;
@@ -54,10 +51,13 @@ public static class EnvLoader
                 {
                     ParseFile(path);
                     _loadedFrom = path;
-                    return;
+                    break;
                 }
                 catch { /* следующий источник */ }
             }
+            // Set only once the search is over, so a thread that skips the lock never reads Values
+            // mid-parse; a failed search is still not retried and a later .env is never picked up.
+            _loaded = true;
         }
     }
 
