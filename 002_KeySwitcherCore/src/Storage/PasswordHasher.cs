@@ -32,7 +32,7 @@ public static class PasswordHasher
 
     public static bool Verify(string? password, ProfileAuth? auth)
     {
-        if (auth is null || string.IsNullOrEmpty(auth.Salt) || string.IsNullOrEmpty(auth.Hash))
+        if (password is null || auth is null || string.IsNullOrEmpty(auth.Salt) || string.IsNullOrEmpty(auth.Hash))
         {
             return false;
         }
@@ -49,9 +49,8 @@ public static class PasswordHasher
             // проверяем с записанным, ограниченным разумными пределами
             var iterations = Math.Clamp(auth.Iterations, 10000, 1000000);
             // The derived length follows the stored hash, so records with a hash length other than
-            // 32 bytes still compare. A null password reaches Rfc2898DeriveBytes, which throws
-            // ArgumentNullException; only FormatException is caught.
-            var actual = Derive(password!, salt, iterations, expected.Length);
+            // 32 bytes still compare.
+            var actual = Derive(password, salt, iterations, expected.Length);
             return CryptographicOperations.FixedTimeEquals(expected, actual);
         }
         catch (FormatException)
