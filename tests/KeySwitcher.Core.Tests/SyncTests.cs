@@ -36,8 +36,11 @@ public sealed class SyncTests(S3StandIn cloud)
         a.AttachLogin("ivan", AppSettings.CreateDefault());
         b.AttachLogin("ivan", AppSettings.CreateDefault());
 
+        // The edit raises PendingChanges itself; the sync it starts may already show Syncing.
+        var states = new List<SyncState>();
+        a.StatusChanged += status => { lock (states) states.Add(status.State); };
         Add(a, "addr");
-        Assert.Equal(SyncState.PendingChanges, a.Status.State);
+        lock (states) Assert.Equal(SyncState.PendingChanges, states[0]);
         Assert.True((await a.SyncNowAsync()).Success);
         Assert.Equal(new[] { "addr" }, Triggers((await s3A.GetReplacementsAsync("ivan"))!));
 
