@@ -508,6 +508,8 @@ public partial class SettingsWindow : Window
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
+        // Возвращаем тему, если успели предпросмотреть другую.
+        ThemeManager.Apply(_services.Settings.Theme);
         DialogResult = false;
         Close();
     }
