@@ -126,10 +126,10 @@ namespace KeySwitcher.App
                 }
             }
 
-            var login_win = new LoginWindow(_services);
+            var loginWindow = new LoginWindow(_services);
             // ShowDialog returns null or false when the window is closed without confirming; only
             // true counts as signed in.
-            return login_win.ShowDialog() == true;
+            return loginWindow.ShowDialog() == true;
         }
 
         /// <summary>
@@ -297,10 +297,10 @@ namespace KeySwitcher.App
                 _mainWindow?.SetStatusMessage(status);
                 Log.Warn(status);
             }
-            if (_layoutHotkey != null && !_layoutHotkey.TryRegister(_services.Settings.LayoutHotkey, out var status2))
+            if (_layoutHotkey != null && !_layoutHotkey.TryRegister(_services.Settings.LayoutHotkey, out var layoutStatus))
             {
-                _mainWindow?.SetStatusMessage(status2);
-                Log.Warn(status2);
+                _mainWindow?.SetStatusMessage(layoutStatus);
+                Log.Warn(layoutStatus);
             }
         }
 

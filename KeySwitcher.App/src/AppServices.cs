@@ -164,7 +164,7 @@ public sealed class AppServices : IDisposable
             ? result.Login
             : result.Profile.DisplayName!;
 
-        _servicesProfileHasNoExceptions = result.Profile?.AppExceptions == null;
+        _profileHasNoExceptions = result.Profile?.AppExceptions == null;
 
         Sync.AttachLogin(result.Login, Settings);
         Engine.ReloadRules(Sync.Current.Replacements);
@@ -178,7 +178,7 @@ public sealed class AppServices : IDisposable
             {
                 // Exceptions are pushed before the first sync, so the sync sees a profile that
                 // already has the block.
-                if (_servicesProfileHasNoExceptions)
+                if (_profileHasNoExceptions)
                 {
                     await PushAppExceptionsAsync().ConfigureAwait(false);
                 }
@@ -191,7 +191,7 @@ public sealed class AppServices : IDisposable
         });
     }
 
-    private bool _servicesProfileHasNoExceptions;
+    private bool _profileHasNoExceptions;
 
     public void StartGuest()
     {

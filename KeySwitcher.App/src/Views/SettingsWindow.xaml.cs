@@ -473,14 +473,14 @@ public partial class SettingsWindow : Window
         // Any text typed in the secret box means the stored secret should be replaced, and the
         // "clear" checkbox also asks for removal. Either one sets the flag; an empty box with the
         // checkbox unchecked leaves the stored secret as it is.
-        bool clearSecret = ClearSecretCheck.IsChecked == true || SecretBox.Password.Length > 0;
+        bool updateCloudSecret = ClearSecretCheck.IsChecked == true || SecretBox.Password.Length > 0;
         // The clear checkbox wins over a typed value, because it sends an empty string as the new
         // secret.
         string secretPlain = ClearSecretCheck.IsChecked == true ? string.Empty : SecretBox.Password;
 
         // ApplySettings returns true when the cloud parameters changed, and that return value
         // decides whether the user must log in again.
-        bool cloudChanged = _services.ApplySettings(_draft, secretPlain, clearSecret);
+        bool cloudChanged = _services.ApplySettings(_draft, secretPlain, updateCloudSecret);
 
         // Changed cloud settings invalidate the current session, so signed-in non-guest users are
         // sent back to log in. Guests and signed-out users keep working locally.

@@ -32,27 +32,27 @@ public sealed class ExpansionEngine
         var compiled = new List<Entry>();
         // Disabled or invalid rules are dropped before grouping, so a disabled duplicate does not
         // hide an enabled rule with the same Id.
-        foreach (var group in (rules ?? Enumerable.Empty<Replacement>())
+        foreach (var rule in (rules ?? Enumerable.Empty<Replacement>())
                      .Where(r => r is not null && r.Enabled && r.IsValid)
                      .GroupBy(r => r.Id, StringComparer.Ordinal)
                      .Select(g => g.First()))
         {
-            var cmp = group.CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            var cmp = rule.CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             // The set removes aliases equal to the literal trigger; comparison is ordinal even for
             // case-insensitive rules.
-            var forms = new HashSet<string>(StringComparer.Ordinal) { group.Trigger };
+            var forms = new HashSet<string>(StringComparer.Ordinal) { rule.Trigger };
             // Дополнительные формы триггера указывают на то же правило.
-            if (!group.CaseSensitive && AliasProvider is not null)
+            if (!rule.CaseSensitive && AliasProvider is not null)
             {
                 try
                 {
-                    foreach (var alias in AliasProvider(group.Trigger) ?? Array.Empty<string>())
+                    foreach (var alias in AliasProvider(rule.Trigger) ?? Array.Empty<string>())
                         if (!string.IsNullOrEmpty(alias) && alias.Length <= 128) forms.Add(alias);
                 }
                 catch { /* провайдер не роняет компиляцию: только буквальный триггер */ }
             }
             foreach (var form in forms)
-                compiled.Add(new Entry(group, form, cmp));
+                compiled.Add(new Entry(rule, form, cmp));
         }
 
         // Longest first makes the first hit in TryMatch the longest match; the name tie-break
