@@ -246,7 +246,7 @@ public sealed class AppServices : IDisposable
         var current = Sync.Current;
         var file = new ReplacementsFile
         {
-            SchemaVersion = 1,
+            SchemaVersion = ReplacementsFile.CurrentSchemaVersion,
             Profile = Login ?? current.Profile,
             Version = current.Version,
             UpdatedAt = DateTimeOffset.UtcNow,

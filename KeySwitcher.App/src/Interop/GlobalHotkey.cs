@@ -127,9 +127,9 @@ public sealed class GlobalHotkey : IDisposable
     public static bool IsPrintableKey(uint vk)
     {
         if (vk is >= 0x30 and <= 0x5A) return true; // 0-9, A-Z
-        if (vk is >= 0xBA and <= 0xC0) return true; // ; = , - . / `
+        if (vk is >= NativeMethods.VK_OEM_1 and <= NativeMethods.VK_OEM_3) return true; // ; = , - . / `
         if (vk is >= 0xDB and <= 0xDE) return true; // [ \ ] '
-        if (vk is 0x20 or 0x09 or 0x0D) return true; // space, tab, enter
+        if (vk is NativeMethods.VK_SPACE or NativeMethods.VK_TAB or NativeMethods.VK_RETURN) return true; // space, tab, enter
         return false;
     }
 

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using KeySwitcher.App.Theming;
 using KeySwitcher.Core.Logging;
+using KeySwitcher.Core.Services;
 
 namespace KeySwitcher.App.Views;
 
@@ -101,7 +102,7 @@ public partial class LoginWindow : Window
             }
             // These rules apply only to registration; at sign-in any non-empty password goes to
             // the server.
-            if (password.Length < 6)
+            if (password.Length < AuthService.MinPasswordLength)
             {
                 ShowError("Пароль должен быть не короче 6 символов.");
                 return;

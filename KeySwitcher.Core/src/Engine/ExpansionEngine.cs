@@ -47,7 +47,7 @@ public sealed class ExpansionEngine
                 try
                 {
                     foreach (var alias in AliasProvider(rule.Trigger) ?? Array.Empty<string>())
-                        if (!string.IsNullOrEmpty(alias) && alias.Length <= 128) forms.Add(alias);
+                        if (!string.IsNullOrEmpty(alias) && alias.Length <= TriggerBuffer.MaxLength) forms.Add(alias);
                 }
                 catch { /* провайдер не роняет компиляцию: только буквальный триггер */ }
             }
