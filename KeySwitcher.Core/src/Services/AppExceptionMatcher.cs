@@ -2,7 +2,7 @@ using KeySwitcher.Core.Models;
 
 namespace KeySwitcher.Core.Services;
 
-/// <summary>Проверка исключений (<see cref="Enums.ExceptionType.Application"/>) по <see cref="ProcessInfo"/>.</summary>
+/// <summary>Проверка исключений (<see cref="AppExceptionRule"/>) по <see cref="ProcessInfo"/>.</summary>
 public static class AppExceptionMatcher
 {
     /// <summary>
