@@ -17,16 +17,12 @@ public sealed class GlobalHotkey : IDisposable
     private const int Id = 0x4B53; // 'KS' — arbitrary id within 0x0000–0xBFFF owned by this window
 
     private readonly HwndSource _source;
-    private readonly int _windowHandleId;
     private bool _registered;
     public string CurrentGesture { get; private set; } = string.Empty;
 
     private GlobalHotkey(HwndSource source)
     {
         _source = source;
-        // Truncating the handle to 32 bits is lossless, because window handles carry only 32
-        // significant bits.
-        _windowHandleId = source.Handle.ToInt32();
         // Without this hook, WM_HOTKEY posted to this window never reaches Pressed.
         _source.AddHook(WndProc);
     }

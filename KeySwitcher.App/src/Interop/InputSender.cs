@@ -59,7 +59,7 @@ public sealed class InputSender
         // itself differently from the bare character.
         if (vk is NativeMethods.VK_SPACE or NativeMethods.VK_TAB or NativeMethods.VK_RETURN)
         {
-            Send(new[] { Key((ushort)vk, 0, false), Key((ushort)vk, 0, true) });
+            Send(new[] { Key(vk, 0, false), Key(vk, 0, true) });
         }
         else
         {

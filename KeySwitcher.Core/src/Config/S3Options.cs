@@ -69,7 +69,7 @@ public sealed class S3Options
             ? secretOverride.Trim()
             : (EnvLoader.Get("MINIO_SECRET_KEY") ?? EnvLoader.Get("AWS_SECRET_ACCESS_KEY") ?? "").Trim();
         // Settings values beat env values, which beat the built-in defaults, field by field.
-        var o = new S3Options
+        return new S3Options
         {
             Endpoint = NormalizeEndpoint(Coalesce(cloud?.Endpoint, EnvLoader.Get("MINIO_ENDPOINT"), "s3.storage.example")),
             Bucket = Coalesce(cloud?.Bucket, EnvLoader.Get("MINIO_BUCKET"), "keyswitcher"),
@@ -80,7 +80,6 @@ public sealed class S3Options
             ForcePathStyle = cloud?.ForcePathStyle ?? ParseBool(EnvLoader.Get("MINIO_FORCE_PATH_STYLE"), true),
             TimeoutSeconds = cloud?.TimeoutSeconds ?? ParseInt(EnvLoader.Get("MINIO_TIMEOUT_SECONDS"), 15),
         };
-        return o;
     }
 
     /// <summary>Настройки → env → fallback; пусто для всех = пусто (синк пропускается).</summary>

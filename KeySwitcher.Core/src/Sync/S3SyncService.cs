@@ -389,14 +389,7 @@ public sealed class S3SyncService : IDisposable
                     400 * Math.Pow(2, attempt) + Random.Shared.Next(0, 200));
                 Log.Warn($"{operation}: попытка {attempt + 1}/{MaxAttempts} не удалась ({Describe(ex)}), " +
                          $"повтор через {delay.TotalMilliseconds:0} мс");
-                try
-                {
-                    await Task.Delay(delay, ct).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
+                await Task.Delay(delay, ct).ConfigureAwait(false);
             }
         }
 
