@@ -353,8 +353,8 @@ namespace KeySwitcher.App
                 _hotkey?.Dispose();
                 _layoutHotkey?.Dispose();
                 _tray?.Dispose();
-                // AllowClose comes before Close, which suggests the window otherwise intercepts
-                // closing. Settings are saved first so that a failure later in teardown does not
+                // AllowClose comes before Close, because otherwise the window only hides itself in
+                // the tray. Settings are saved first so that a failure later in teardown does not
                 // lose them.
                 _mainWindow?.AllowClose();
                 _mainWindow?.Close();

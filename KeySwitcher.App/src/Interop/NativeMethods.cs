@@ -11,7 +11,7 @@ internal static partial class NativeMethods
     public const int WH_KEYBOARD_LL = 13;
     /// <summary>
     /// Kept alongside WH_KEYBOARD_LL so both low-level hook ids stay together; only the keyboard
-    /// hook is installed in the code shown.
+    /// hook is installed.
     /// </summary>
     public const int WH_MOUSE_LL = 14;
 
